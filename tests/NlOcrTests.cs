@@ -1,0 +1,124 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Program.Tests
+{
+    // Roda o nl-ocr.exe construído como processo, como quem o usa.
+    public class NlOcrTests
+    {
+        private static string Rodar(string argumentos, out int codigo, string lang = null)
+        {
+            var info = new ProcessStartInfo("mono", "nl-ocr.exe " + argumentos)
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                StandardOutputEncoding = Encoding.UTF8
+            };
+            info.EnvironmentVariables.Remove("LC_ALL");
+            if (lang != null) info.EnvironmentVariables["LANG"] = lang;
+            using (Process p = Process.Start(info))
+            {
+                string saida = p.StandardOutput.ReadToEnd().Trim('\uFEFF', '\r', '\n');
+                p.WaitForExit();
+                codigo = p.ExitCode;
+                return saida;
+            }
+        }
+
+        private static int Linhas(string json) { return Regex.Matches(json, "\\{\"texto\":").Count; }
+
+        [Fact]
+        public void ArquivoLeAsDuasLinhasComAcentos()
+        {
+            string foto = Path.Combine(Path.GetTempPath(), "nl-ocr-foto.png");
+            using (var bmp = new Bitmap(700, 200))
+            using (var g = Graphics.FromImage(bmp))
+            using (var fonte = new Font("DejaVu Sans", 26))
+            {
+                g.Clear(Color.White);
+                g.DrawString("Atenção: ação rápida", fonte, Brushes.Black, 20, 30);
+                g.DrawString("Olá, você está lá", fonte, Brushes.Black, 20, 110);
+                bmp.Save(foto);
+            }
+            int codigo;
+            string json = Rodar("--arquivo " + foto + " --idioma pt-BR", out codigo);
+            Assert.Equal(0, codigo);
+            Assert.StartsWith("{\"ok\":true,\"idioma\":\"pt-BR\"", json);
+            Assert.Equal(2, Linhas(json));
+            foreach (string palavra in new[] { "Atenção", "ação", "rápida", "Olá", "você", "está" })
+                Assert.Contains(palavra, json);
+            Assert.Contains("rápida\\nOlá", json);
+
+            // Um --idioma que não é idioma cai no do usuário.
+            json = Rodar("--arquivo " + foto + " --idioma xx-invalido", out codigo, "pt_BR.UTF-8");
+            Assert.Equal(0, codigo);
+            Assert.StartsWith("{\"ok\":true,\"idioma\":\"pt-BR\"", json);
+        }
+
+        [Fact]
+        public void IdiomasListaOsInstalados()
+        {
+            int codigo;
+            string json = Rodar("--idiomas", out codigo);
+            Assert.Equal(0, codigo);
+            Assert.StartsWith("{\"ok\":true,\"idiomas\":[", json);
+            Assert.Contains("\"pt\"", json);
+            Assert.Contains("\"en\"", json);
+        }
+
+        [Fact]
+        public void ErrosRespondemOkFalso()
+        {
+            int codigo;
+            Assert.StartsWith("{\"ok\":false,\"erro\":\"diga --area", Rodar("", out codigo));
+            Assert.Equal(1, codigo);
+            Assert.Equal("{\"ok\":false,\"erro\":\"não achei o arquivo /nao/existe.png\"}", Rodar("--arquivo /nao/existe.png", out codigo));
+            Assert.Equal(1, codigo);
+            Assert.Equal("{\"ok\":false,\"erro\":\"a área escolhida é pequena demais\"}", Rodar("--area 10 10 3 100", out codigo));
+            Assert.Equal(1, codigo);
+        }
+
+        [Fact]
+        public void AreaLeATelaEGuardaACaptura()
+        {
+            string cap = Path.Combine(Path.GetTempPath(), "nl-ocr-cap.png");
+            File.Delete(cap);
+            using (var janela = new Form
+            {
+                FormBorderStyle = FormBorderStyle.None,
+                StartPosition = FormStartPosition.Manual,
+                Location = new Point(60, 80),
+                Size = new Size(520, 120),
+                BackColor = Color.White
+            })
+            {
+                janela.Controls.Add(new Label
+                {
+                    Text = "Tela lida pelo OCR",
+                    Font = new Font("DejaVu Sans", 26),
+                    ForeColor = Color.Black,
+                    AutoSize = true,
+                    Location = new Point(10, 30)
+                });
+                janela.Show();
+                for (int i = 0; i < 20; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(25); }
+
+                int codigo;
+                string json = Rodar("--area 60 80 520 120 --guardar " + cap, out codigo);
+                Assert.Equal(0, codigo);
+                Assert.Contains("\"texto\":\"Tela lida pelo OCR\"", json);
+                using (var salva = new Bitmap(cap))
+                    Assert.Equal(new Size(520, 120), salva.Size);
+            }
+        }
+    }
+}
