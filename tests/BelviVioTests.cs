@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using BelviVio;
 using Xunit;
@@ -23,25 +22,28 @@ namespace Program.Tests
                 // trabalho e o círculo, de raio 62, 40 px acima do meio dela.
                 Rectangle area = Screen.FromHandle(dono.Handle).WorkingArea;
                 var centro = new Point(area.Left + area.Width / 2, area.Top + (area.Height - 460) / 2 + 190);
-                var captura = Task.Run(() =>
+                var tela = new Bitmap(140, 140);
+                var captura = new Thread(() =>
                 {
                     Thread.Sleep(2500);
-                    var tela = new Bitmap(140, 140);
                     using (var g = Graphics.FromImage(tela))
                         g.CopyFromScreen(centro.X - 70, centro.Y - 70, 0, 0, tela.Size);
-                    return tela;
                 });
+                captura.Start();
 
                 Assert.True(AnimacaoAtualizacao.Mostrar("BelviVio", "2.4.1", "2.3.9", dono.Handle));
 
-                using (Bitmap tela = captura.Result)
-                {
-                    Assert.True(Ambar(tela.GetPixel(70 + 62, 70)), tela.GetPixel(70 + 62, 70).ToString());
-                    Assert.True(Ambar(tela.GetPixel(70 - 62, 70)));
-                    Assert.True(Ambar(tela.GetPixel(70, 70 + 62)));
-                    Assert.True(Ambar(tela.GetPixel(70, 70 - 62)));
-                }
+                captura.Join();
+                using (tela)
+                    foreach (var p in new[] { new Point(70 + 62, 70), new Point(70 - 62, 70), new Point(70, 70 + 62), new Point(70, 70 - 62) })
+                        Assert.True(Ambar(tela.GetPixel(p.X, p.Y)), p + ": " + tela.GetPixel(p.X, p.Y));
             }
+        }
+
+        [Fact]
+        public void MostrarSemDonoNemVersaoAntigaTermina()
+        {
+            Assert.True(AnimacaoAtualizacao.Mostrar("BelviVio", "2.4.1", null));
         }
 
         [Fact]

@@ -11,6 +11,7 @@ using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using Windows.Foundation;
 using Windows.Globalization;
@@ -144,9 +145,12 @@ namespace Windows.Media.Ocr
         {
             return new Operacao<OcrResult>(() =>
             {
-                var png = new MemoryStream();
-                imagem.Imagem.Save(png, ImageFormat.Png);
-                string texto = Tesseract(png.ToArray(), "stdin stdout -l " + RecognizerLanguage.Cultura.ThreeLetterISOLanguageName);
+                string texto;
+                using (var png = new MemoryStream())
+                {
+                    imagem.Imagem.Save(png, ImageFormat.Png);
+                    texto = Tesseract(png.ToArray(), "stdin stdout -l " + RecognizerLanguage.Cultura.ThreeLetterISOLanguageName);
+                }
                 return new OcrResult(texto.Split('\n').Where(l => l.Trim().Length > 0).Select(l => new OcrLine(l.TrimEnd())).ToList());
             });
         }
@@ -159,9 +163,9 @@ namespace Windows.Media.Ocr
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
-                RedirectStandardError = true
+                RedirectStandardError = true,
+                StandardOutputEncoding = Encoding.UTF8
             };
-            info.StandardOutputEncoding = System.Text.Encoding.UTF8;
             using (Process p = Process.Start(info))
             {
                 Task<string> erro = p.StandardError.ReadToEndAsync();
