@@ -40,10 +40,13 @@ namespace Program.Tests
             }
         }
 
+        // O exemplo faz a parte do hospedeiro: Mostrar de três argumentos, aqui sem versão antiga.
         [Fact]
-        public void MostrarSemDonoNemVersaoAntigaTermina()
+        public void ExemploSemVersaoAntigaTocaAteOFim()
         {
-            Assert.True(AnimacaoAtualizacao.Mostrar("BelviVio", "2.4.1", null));
+            int codigo;
+            Assert.Equal("True", NlOcrTests.Rodar("BelviVio.Exemplo.exe BelviVio 2.4.1", out codigo));
+            Assert.Equal(0, codigo);
         }
 
         [Fact]

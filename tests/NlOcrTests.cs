@@ -14,9 +14,10 @@ namespace Program.Tests
     // Roda o nl-ocr.exe construído como processo, como quem o usa.
     public class NlOcrTests
     {
-        private static string Rodar(string argumentos, out int codigo, string lang = null)
+        /// <summary>Roda "mono programa.exe argumentos" na pasta dos testes e devolve a saída.</summary>
+        internal static string Rodar(string linha, out int codigo, string lang = null)
         {
-            var info = new ProcessStartInfo("mono", "nl-ocr.exe " + argumentos)
+            var info = new ProcessStartInfo("mono", linha)
             {
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
                 UseShellExecute = false,
@@ -50,7 +51,7 @@ namespace Program.Tests
                 bmp.Save(foto);
             }
             int codigo;
-            string json = Rodar("--arquivo " + foto + " --idioma pt-BR", out codigo);
+            string json = Rodar("nl-ocr.exe --arquivo " + foto + " --idioma pt-BR", out codigo);
             Assert.Equal(0, codigo);
             Assert.StartsWith("{\"ok\":true,\"idioma\":\"pt-BR\"", json);
             Assert.Equal(2, Linhas(json));
@@ -59,7 +60,7 @@ namespace Program.Tests
             Assert.Contains("rápida\\nOlá", json);
 
             // Um --idioma que não é idioma cai no do usuário.
-            json = Rodar("--arquivo " + foto + " --idioma xx-invalido", out codigo, "pt_BR.UTF-8");
+            json = Rodar("nl-ocr.exe --arquivo " + foto + " --idioma xx-invalido", out codigo, "pt_BR.UTF-8");
             Assert.Equal(0, codigo);
             Assert.StartsWith("{\"ok\":true,\"idioma\":\"pt-BR\"", json);
         }
@@ -68,7 +69,7 @@ namespace Program.Tests
         public void IdiomasListaOsInstalados()
         {
             int codigo;
-            string json = Rodar("--idiomas", out codigo);
+            string json = Rodar("nl-ocr.exe --idiomas", out codigo);
             Assert.Equal(0, codigo);
             Assert.StartsWith("{\"ok\":true,\"idiomas\":[", json);
             Assert.Contains("\"pt\"", json);
@@ -79,11 +80,11 @@ namespace Program.Tests
         public void ErrosRespondemOkFalso()
         {
             int codigo;
-            Assert.StartsWith("{\"ok\":false,\"erro\":\"diga --area", Rodar("", out codigo));
+            Assert.StartsWith("{\"ok\":false,\"erro\":\"diga --area", Rodar("nl-ocr.exe", out codigo));
             Assert.Equal(1, codigo);
-            Assert.Equal("{\"ok\":false,\"erro\":\"não achei o arquivo /nao/existe.png\"}", Rodar("--arquivo /nao/existe.png", out codigo));
+            Assert.Equal("{\"ok\":false,\"erro\":\"não achei o arquivo /nao/existe.png\"}", Rodar("nl-ocr.exe --arquivo /nao/existe.png", out codigo));
             Assert.Equal(1, codigo);
-            Assert.Equal("{\"ok\":false,\"erro\":\"a área escolhida é pequena demais\"}", Rodar("--area 10 10 3 100", out codigo));
+            Assert.Equal("{\"ok\":false,\"erro\":\"a área escolhida é pequena demais\"}", Rodar("nl-ocr.exe --area 10 10 3 100", out codigo));
             Assert.Equal(1, codigo);
         }
 
@@ -113,7 +114,7 @@ namespace Program.Tests
                 for (int i = 0; i < 20; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(25); }
 
                 int codigo;
-                string json = Rodar("--area 60 80 520 120 --guardar " + cap, out codigo);
+                string json = Rodar("nl-ocr.exe --area 60 80 520 120 --guardar " + cap, out codigo);
                 Assert.Equal(0, codigo);
                 Assert.Contains("\"texto\":\"Tela lida pelo OCR\"", json);
                 using (var salva = new Bitmap(cap))
