@@ -24,8 +24,7 @@ namespace Program.Tests
                 RedirectStandardOutput = true,
                 StandardOutputEncoding = Encoding.UTF8
             };
-            info.EnvironmentVariables.Remove("LC_ALL");
-            if (lang != null) info.EnvironmentVariables["LANG"] = lang;
+            if (lang != null) info.EnvironmentVariables["LC_ALL"] = lang;
             using (Process p = Process.Start(info))
             {
                 string saida = p.StandardOutput.ReadToEnd().Trim('\uFEFF', '\r', '\n');
