@@ -119,7 +119,7 @@ namespace Windows.Media.Ocr
         {
             get
             {
-                var nomes = Tesseract(null, "--list-langs").Split('\n').Skip(1).Select(n => n.Trim()).ToList();
+                List<string> nomes = Instalados();
                 return CultureInfo.GetCultures(CultureTypes.NeutralCultures)
                     .Where(c => c.Name.Length > 0 && nomes.Contains(c.ThreeLetterISOLanguageName))
                     .Select(c => new Language(c.Name)).ToList();
@@ -128,9 +128,12 @@ namespace Windows.Media.Ocr
 
         public static OcrEngine TryCreateFromLanguage(Language idioma)
         {
-            string nome = idioma.Cultura.ThreeLetterISOLanguageName;
-            return AvailableRecognizerLanguages.Any(l => l.Cultura.ThreeLetterISOLanguageName == nome)
-                ? new OcrEngine(idioma) : null;
+            return Instalados().Contains(idioma.Cultura.ThreeLetterISOLanguageName) ? new OcrEngine(idioma) : null;
+        }
+
+        private static List<string> Instalados()
+        {
+            return Tesseract(null, "--list-langs").Split('\n').Skip(1).Select(n => n.Trim()).ToList();
         }
 
         // O perfil do Windows sempre tem um idioma: sem LANG (cultura
