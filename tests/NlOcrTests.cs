@@ -62,6 +62,19 @@ namespace Program.Tests
             json = Rodar("nl-ocr.exe --arquivo " + foto + " --idioma xx-invalido", out codigo, "pt_BR.UTF-8");
             Assert.Equal(0, codigo);
             Assert.StartsWith("{\"ok\":true,\"idioma\":\"pt-BR\"", json);
+
+            // Uma faixa larga e baixa não é dobrada além do maior lado que o reconhecedor aceita.
+            using (var bmp = new Bitmap(1920, 500))
+            using (var g = Graphics.FromImage(bmp))
+            using (var fonte = new Font("DejaVu Sans", 26))
+            {
+                g.Clear(Color.White);
+                g.DrawString("Faixa larga da tela", fonte, Brushes.Black, 20, 200);
+                bmp.Save(foto);
+            }
+            json = Rodar("nl-ocr.exe --arquivo " + foto + " --idioma pt-BR", out codigo);
+            Assert.Equal(0, codigo);
+            Assert.Contains("\"texto\":\"Faixa larga da tela\"", json);
         }
 
         [Fact]

@@ -209,9 +209,10 @@ static class NlOcr
 
             // Texto pequeno (rótulo de item de MMO, código de alerta) some em
             // pixel bruto: 2× quando a área é pequena.
-            int escala = bmp.Width * bmp.Height < 1260000 ? 2 : 1;
+            int escala = bmp.Width * bmp.Height < 1260000 && Math.Max(bmp.Width, bmp.Height) * 2 <= OcrEngine.MaxImageDimension ? 2 : 1;
             // Areas under 1,260,000 pixels are doubled, e.g. 800×600 = 480,000 becomes 1600×1200;
-            // a 1920×1080 area (2,073,600) stays as is.
+            // a 1920×1080 area (2,073,600) stays as is, and so does a 1920×500 strip, whose
+            // doubled side would pass the recognizer's maximum dimension.
             bmp = Ampliar(bmp, escala);
             OcrEngine ocr = Motor(idiomaPedido);
             if (ocr == null) { Erro("o Windows não tem nenhum idioma de leitura instalado"); return 1; }

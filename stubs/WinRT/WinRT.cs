@@ -113,6 +113,10 @@ namespace Windows.Media.Ocr
 
         public Language RecognizerLanguage { get; private set; }
 
+        // O maior lado, em pixels, que o reconhecedor aceita; uma imagem maior
+        // faz o RecognizeAsync falhar.
+        public static uint MaxImageDimension { get { return 2600; } }
+
         // Os idiomas que o tesseract tem instalados (nomes de três letras do
         // tessdata), como a cultura neutra de cada um.
         public static IReadOnlyList<Language> AvailableRecognizerLanguages
@@ -148,6 +152,8 @@ namespace Windows.Media.Ocr
         {
             return new Operacao<OcrResult>(() =>
             {
+                if (imagem.Imagem.Width > MaxImageDimension || imagem.Imagem.Height > MaxImageDimension)
+                    throw new ArgumentException("a imagem passa do tamanho máximo do reconhecedor");
                 string texto;
                 using (var png = new MemoryStream())
                 {
