@@ -36,19 +36,25 @@ namespace Program.Tests
 
         private static int Linhas(string json) { return Regex.Matches(json, "\\{\"texto\":").Count; }
 
-        [Fact]
-        public void ArquivoLeAsDuasLinhasComAcentos()
+        /// <summary>Grava em caminho uma imagem branca com cada linha em preto, 80 px uma abaixo da outra.</summary>
+        private static void Foto(string caminho, int largura, int altura, params string[] linhas)
         {
-            string foto = Path.Combine(Path.GetTempPath(), "nl-ocr-foto.png");
-            using (var bmp = new Bitmap(700, 200))
+            using (var bmp = new Bitmap(largura, altura))
             using (var g = Graphics.FromImage(bmp))
             using (var fonte = new Font("DejaVu Sans", 26))
             {
                 g.Clear(Color.White);
-                g.DrawString("Atenção: ação rápida", fonte, Brushes.Black, 20, 30);
-                g.DrawString("Olá, você está lá", fonte, Brushes.Black, 20, 110);
-                bmp.Save(foto);
+                for (int i = 0; i < linhas.Length; i++)
+                    g.DrawString(linhas[i], fonte, Brushes.Black, 20, 30 + 80 * i);
+                bmp.Save(caminho);
             }
+        }
+
+        [Fact]
+        public void ArquivoLeAsDuasLinhasComAcentos()
+        {
+            string foto = Path.Combine(Path.GetTempPath(), "nl-ocr-foto.png");
+            Foto(foto, 700, 200, "Atenção: ação rápida", "Olá, você está lá");
             int codigo;
             string json = Rodar("nl-ocr.exe --arquivo " + foto + " --idioma pt-BR", out codigo);
             Assert.Equal(0, codigo);
@@ -64,14 +70,7 @@ namespace Program.Tests
             Assert.StartsWith("{\"ok\":true,\"idioma\":\"pt-BR\"", json);
 
             // Uma faixa larga e baixa não é dobrada além do maior lado que o reconhecedor aceita.
-            using (var bmp = new Bitmap(1920, 500))
-            using (var g = Graphics.FromImage(bmp))
-            using (var fonte = new Font("DejaVu Sans", 26))
-            {
-                g.Clear(Color.White);
-                g.DrawString("Faixa larga da tela", fonte, Brushes.Black, 20, 200);
-                bmp.Save(foto);
-            }
+            Foto(foto, 1920, 500, "Faixa larga da tela");
             json = Rodar("nl-ocr.exe --arquivo " + foto + " --idioma pt-BR", out codigo);
             Assert.Equal(0, codigo);
             Assert.Contains("\"texto\":\"Faixa larga da tela\"", json);
