@@ -1,5 +1,5 @@
 // STAND-IN: não é o WinRT do Windows. Substitui, só com os membros que o
-// nl-ocr (001_part/src/Program.cs) chama, o serviço de OCR do Windows
+// nl-ocr (nl-ocr/src/Program.cs) chama, o serviço de OCR do Windows
 // (Windows.Media.Ocr) e o que ele usa: Windows.Globalization.Language,
 // Windows.Graphics.Imaging e Windows.Storage.Streams. O reconhecimento é do
 // tesseract-ocr do Debian; o PNG é decodificado de verdade pelo System.Drawing.
