@@ -242,7 +242,7 @@ namespace BelviVio
                 double ang = -90 + 560 * Sai(t / Fecha);
                 // Sweep grows to 128° on entry and by 52° more as topo reaches 1; 128 + 52 = 180,
                 // so the two arcs, 180° apart, meet as a full circle.
-                float raio = (float)(128 * entrada + 52 * topo);
+                float varredura = (float)(128 * entrada + 52 * topo);
                 double br = C01((t - Fecha) / 0.32);
                 // Stroke swells from 7 to 11.5 px and back during the 0.32 s after the circle
                 // closes.
@@ -256,7 +256,7 @@ namespace BelviVio
                         g.DrawEllipse(caneta, cx - 62, cy - 62, 124, 124);
                     else
                         for (int ramo = 0; ramo < 2; ramo++)
-                            g.DrawArc(caneta, cx - 62, cy - 62, 124, 124, (float)(ang + 180 * ramo), raio);
+                            g.DrawArc(caneta, cx - 62, cy - 62, 124, 124, (float)(ang + 180 * ramo), varredura);
                 }
                 // Heads shrink to nothing as topo reaches 1, so they are gone when the circle
                 // closes.
@@ -266,7 +266,7 @@ namespace BelviVio
                     {
                         // Arrowhead sits at the leading end of each arc: tip one seta ahead along
                         // the tangent, base 0.25·seta behind with half-width 0.72·seta.
-                        double a = (ang + 180 * ramo + raio) * Math.PI / 180.0;
+                        double a = (ang + 180 * ramo + varredura) * Math.PI / 180.0;
                         float px = cx + (float)(Math.Cos(a) * 62), py = cy + (float)(Math.Sin(a) * 62);
                         float tx = (float)(-Math.Sin(a)), ty = (float)Math.Cos(a);
                         float nx = (float)Math.Cos(a), ny = (float)Math.Sin(a);
@@ -283,22 +283,22 @@ namespace BelviVio
 
             Versao(g, cx, cy, t, fim);
 
-            double variavel = t - Fecha - 0.02;
-            if (variavel > 0)
+            double voo = t - Fecha - 0.02;
+            if (voo > 0)
                 foreach (Faisca f in faiscas)
                 {
-                    double fa = C01(variavel / 1.25);
+                    double fa = C01(voo / 1.25);
                     if (fa >= 1) continue;
-                    double raio = 72 + f.Velocidade * Sai(variavel / 1.1);
+                    double raio = 72 + f.Velocidade * Sai(voo / 1.1);
                     float fx = (float)(cx + Math.Cos(f.Angulo) * raio);
                     // 70·v² adds a fall on top of the outward burst.
-                    float fy = (float)(cy + Math.Sin(f.Angulo) * raio + 70 * variavel * variavel);
+                    float fy = (float)(cy + Math.Sin(f.Angulo) * raio + 70 * voo * voo);
                     double opacidade = 255 * (1 - fa * fa) * fim;
                     if (f.Fita)
                     {
                         GraphicsState ant = g.Save();
                         g.TranslateTransform(fx, fy);
-                        g.RotateTransform((float)(f.Giro * variavel));
+                        g.RotateTransform((float)(f.Giro * voo));
                         using (var pincel = new SolidBrush(A(f.Cor, opacidade)))
                             g.FillRectangle(pincel, (float)(-f.Tamanho), (float)(-f.Tamanho * 0.45),
                                 (float)(f.Tamanho * 2), (float)(f.Tamanho * 0.9));
@@ -325,19 +325,19 @@ namespace BelviVio
 
             Relampago(g, cx, cy, t, fim);
 
-            double sala = Sai((t - Fecha - 0.1) / 0.4);
-            if (sala > 0)
+            double letreiro = Sai((t - Fecha - 0.1) / 0.4);
+            if (letreiro > 0)
             {
-                float desce = (float)(14 * (1 - sala));
+                float desce = (float)(14 * (1 - letreiro));
                 using (var fonte = new Font("Segoe UI Semibold", 21, FontStyle.Regular, GraphicsUnit.Point))
                 using (var pequena = new Font("Segoe UI", 11, FontStyle.Regular, GraphicsUnit.Point))
                 using (var meio = new StringFormat { Alignment = StringAlignment.Center })
                 {
-                    using (var pincel = new SolidBrush(A(Color.White, 255 * sala * fim)))
+                    using (var pincel = new SolidBrush(A(Color.White, 255 * letreiro * fim)))
                         g.DrawString("Atualizado", fonte, pincel, new RectangleF(0, cy + 62 + 34 + desce, Lado, 40), meio);
-                    using (var marca = new SolidBrush(A(Ambar, 255 * sala * fim)))
+                    using (var marca = new SolidBrush(A(Ambar, 255 * letreiro * fim)))
                         g.DrawString(app, pequena, marca, new RectangleF(0, cy + 62 + 76 + desce, Lado, 24), meio);
-                    using (var cinza = new SolidBrush(A(Cinza, 255 * sala * fim)))
+                    using (var cinza = new SolidBrush(A(Cinza, 255 * letreiro * fim)))
                         g.DrawString("Versão " + nova + " já está em uso", pequena, cinza, new RectangleF(0, cy + 62 + 100 + desce, Lado, 24), meio);
                 }
             }
@@ -346,13 +346,13 @@ namespace BelviVio
         // Contorno do raio, em unidades 0-100.
         private static GraphicsPath ContornoRaio()
         {
-            var g = new GraphicsPath();
-            g.AddPolygon(new[]
+            var cam = new GraphicsPath();
+            cam.AddPolygon(new[]
             {
                 new PointF(40, 0), new PointF(74, 0), new PointF(56, 36), new PointF(80, 36),
                 new PointF(30, 100), new PointF(42, 54), new PointF(20, 54)
             });
-            return g;
+            return cam;
         }
 
         private void Relampago(Graphics g, float cx, float cy, double t, double fim)
@@ -361,25 +361,25 @@ namespace BelviVio
             if (pop <= 0) return;
             double cresce = AnimacaoLicenca.Pulo(pop);
             if (cresce <= 0.01) return;
-            double tela = 0;
+            double lampejo = 0;
             // Three flashes, each a Gaussian pulse about 0.045 s wide at 0.06, 0.36 and 0.56 s
             // after the bolt starts; the strongest one at each instant wins.
             foreach (double q in new[] { Raio + 0.06, Raio + 0.36, Raio + 0.56 })
-                tela = Math.Max(tela, Math.Exp(-Math.Pow((t - q) / 0.045, 2)));
-            float brilho = (float)((46 + 26 * tela) * Math.Min(cresce, 1.0));
+                lampejo = Math.Max(lampejo, Math.Exp(-Math.Pow((t - q) / 0.045, 2)));
+            float brilho = (float)((46 + 26 * lampejo) * Math.Min(cresce, 1.0));
             using (var cam = new GraphicsPath())
             {
                 cam.AddEllipse(cx - brilho, cy - brilho, 2 * brilho, 2 * brilho);
                 using (var pb = new PathGradientBrush(cam))
                 {
-                    pb.CenterColor = A(tela > 0.3 ? Color.White : Ambar, (90 + 140 * tela) * fim);
+                    pb.CenterColor = A(lampejo > 0.3 ? Color.White : Ambar, (90 + 140 * lampejo) * fim);
                     pb.SurroundColors = new[] { A(Ambar, 0) };
                     g.FillEllipse(pb, cx - brilho, cy - brilho, 2 * brilho, 2 * brilho);
                 }
             }
 
             float tam = (float)(0.9 * cresce);
-            using (var vivo = ContornoRaio())
+            using (var contorno = ContornoRaio())
             using (var mat = new Matrix())
             {
                 // Matrix calls prepend, so points are first shifted by (-49, -50) to the outline's
@@ -387,21 +387,20 @@ namespace BelviVio
                 mat.Translate(cx, cy);
                 mat.Scale(tam, tam);
                 mat.Translate(-49, -50);
-                vivo.Transform(mat);
-                var cor = Ambar;
+                contorno.Transform(mat);
                 // Moves each channel 90 % of the way to white at a full flash.
-                Color lt = Color.FromArgb(
-                    (int)(cor.R + (255 - cor.R) * tela * 0.9),
-                    (int)(cor.G + (255 - cor.G) * tela * 0.9),
-                    (int)(cor.B + (255 - cor.B) * tela * 0.9));
-                using (var pincel = new SolidBrush(A(lt, 255 * fim)))
-                    g.FillPath(pincel, vivo);
-                if (tela > 0.05)
-                    using (var caneta = new Pen(A(Color.White, 200 * tela * fim), 2.5f)
+                Color clara = Color.FromArgb(
+                    (int)(Ambar.R + (255 - Ambar.R) * lampejo * 0.9),
+                    (int)(Ambar.G + (255 - Ambar.G) * lampejo * 0.9),
+                    (int)(Ambar.B + (255 - Ambar.B) * lampejo * 0.9));
+                using (var pincel = new SolidBrush(A(clara, 255 * fim)))
+                    g.FillPath(pincel, contorno);
+                if (lampejo > 0.05)
+                    using (var caneta = new Pen(A(Color.White, 200 * lampejo * fim), 2.5f)
                     {
                         LineJoin = LineJoin.Round
                     })
-                        g.DrawPath(caneta, vivo);
+                        g.DrawPath(caneta, contorno);
             }
         }
 
@@ -412,8 +411,8 @@ namespace BelviVio
             double atividade = Sai((t - 0.12) / 0.3) * (1 - Sai((t - Raio) / 0.14));
             if (atividade <= 0 || nova.Length == 0) return;
 
-            var trocados = new List<String>();
-            var todos = new List<String>();
+            var antigos = new List<String>();
+            var novos = new List<String>();
             // With equal lengths each character rolls on its own; otherwise the whole string is
             // one cell, and with no old version that cell is nova on both sides, so it is drawn
             // still.
@@ -421,43 +420,43 @@ namespace BelviVio
             {
                 for (int i = 0; i < nova.Length; i++)
                 {
-                    trocados.Add(antiga.Substring(i, 1));
-                    todos.Add(nova.Substring(i, 1));
+                    antigos.Add(antiga.Substring(i, 1));
+                    novos.Add(nova.Substring(i, 1));
                 }
             }
             else
             {
-                trocados.Add(antiga.Length > 0 ? antiga : nova);
-                todos.Add(nova);
+                antigos.Add(antiga.Length > 0 ? antiga : nova);
+                novos.Add(nova);
             }
 
-            float fonte = 22;
+            float tamanho = 22;
             using (var meio = (StringFormat)StringFormat.GenericTypographic.Clone())
             {
-                Font fonte2 = null;
-                var larg = new float[todos.Count];
+                Font fonte = null;
+                var larg = new float[novos.Count];
                 float tot = 0, alt = 0;
                 try
                 {
                     while (true)
                     {
-                        if (fonte2 != null) fonte2.Dispose();
-                        fonte2 = new Font("Segoe UI Semibold", fonte, FontStyle.Regular, GraphicsUnit.Point);
+                        if (fonte != null) fonte.Dispose();
+                        fonte = new Font("Segoe UI Semibold", tamanho, FontStyle.Regular, GraphicsUnit.Point);
                         tot = 0;
-                        for (int i = 0; i < todos.Count; i++)
+                        for (int i = 0; i < novos.Count; i++)
                         {
                             // Each cell is as wide as the wider of its old and new text, so the
                             // row keeps one width and digits do not shift mid-roll.
-                            larg[i] = Math.Max(g.MeasureString(trocados[i], fonte2, PointF.Empty, meio).Width,
-                                               g.MeasureString(todos[i], fonte2, PointF.Empty, meio).Width);
+                            larg[i] = Math.Max(g.MeasureString(antigos[i], fonte, PointF.Empty, meio).Width,
+                                               g.MeasureString(novos[i], fonte, PointF.Empty, meio).Width);
                             tot += larg[i];
                         }
                         // Shrinks 1 pt at a time from 22 until the row fits Lado / 5 = 92 px, but
                         // never below 12 pt, where it may stay wider.
-                        if (tot <= Lado / 5f || fonte <= 12) break;
-                        fonte -= 1;
+                        if (tot <= Lado / 5f || tamanho <= 12) break;
+                        tamanho -= 1;
                     }
-                    alt = fonte2.GetHeight(g);
+                    alt = fonte.GetHeight(g);
 
                     float x = cx - tot / 2;
                     float y = cy - alt / 2 + (float)(6 * (1 - atividade));
@@ -466,14 +465,14 @@ namespace BelviVio
                     // Cells are walked right to left and v counts only changed cells, so the
                     // rightmost changed digit rolls first and each further one starts 0.12 s
                     // later, the first at Fecha - 0.5 = 0.5 s.
-                    for (int i = todos.Count - 1; i >= 0; i--)
+                    for (int i = novos.Count - 1; i >= 0; i--)
                     {
                         float x0 = x;
                         for (int k = 0; k < i; k++) x0 += larg[k];
-                        if (trocados[i] == todos[i])
+                        if (antigos[i] == novos[i])
                         {
                             using (var pincel = new SolidBrush(A(Color.White, 255 * atividade * fim)))
-                                g.DrawString(todos[i], fonte2, pincel, x0, y, meio);
+                                g.DrawString(novos[i], fonte, pincel, x0, y, meio);
                             continue;
                         }
                         double empurra = Sai((t - (Fecha - 0.5) - v * 0.12) / 0.38);
@@ -482,15 +481,15 @@ namespace BelviVio
                         // new one appear from below instead of overlapping its neighbours.
                         g.SetClip(new RectangleF(x0 - 3, y - 2, larg[i] + 6, alt + 4));
                         using (var velha = new SolidBrush(A(Color.White, 255 * atividade * (1 - empurra) * fim)))
-                            g.DrawString(trocados[i], fonte2, velha, x0 + (larg[i] - g.MeasureString(trocados[i], fonte2, PointF.Empty, meio).Width) / 2, y - alt * (float)empurra, meio);
+                            g.DrawString(antigos[i], fonte, velha, x0 + (larg[i] - g.MeasureString(antigos[i], fonte, PointF.Empty, meio).Width) / 2, y - alt * (float)empurra, meio);
                         using (var nova2 = new SolidBrush(A(Ambar, 255 * atividade * empurra * fim)))
-                            g.DrawString(todos[i], fonte2, nova2, x0 + (larg[i] - g.MeasureString(todos[i], fonte2, PointF.Empty, meio).Width) / 2, y + alt * (float)(1 - empurra), meio);
+                            g.DrawString(novos[i], fonte, nova2, x0 + (larg[i] - g.MeasureString(novos[i], fonte, PointF.Empty, meio).Width) / 2, y + alt * (float)(1 - empurra), meio);
                         g.Clip = antes;
                     }
                 }
                 finally
                 {
-                    if (fonte2 != null) fonte2.Dispose();
+                    if (fonte != null) fonte.Dispose();
                 }
             }
         }
