@@ -114,7 +114,7 @@ static class NlOcr
             // CopyTo starts at the current position, which Save left at the end.
             ms.Position = 0;
             var fluxo = new InMemoryRandomAccessStream();
-            System.IO.Stream origem = fluxo.AsStreamForWrite();
+            Stream origem = fluxo.AsStreamForWrite();
             ms.CopyTo(origem);
             // The bytes must reach the WinRT stream before it is rewound and decoded.
             origem.Flush();
@@ -216,21 +216,20 @@ static class NlOcr
             bmp = Ampliar(bmp, escala);
             OcrEngine ocr = Motor(idiomaPedido);
             if (ocr == null) { Erro("o Windows não tem nenhum idioma de leitura instalado"); return 1; }
-            SoftwareBitmap sb = ParaSoftwareBitmap(bmp);
-            OcrResult r = ocr.RecognizeAsync(sb).AsTask().GetAwaiter().GetResult();
+            OcrResult r = ocr.RecognizeAsync(ParaSoftwareBitmap(bmp)).AsTask().GetAwaiter().GetResult();
             bmp.Dispose();
 
             var linhas = new System.Collections.Generic.List<string>();
-            var sb2 = new StringBuilder();
+            var texto = new StringBuilder();
             foreach (OcrLine ln in r.Lines)
             {
                 linhas.Add("{\"texto\":\"" + Escapar(ln.Text) + "\"}");
                 // Lines are joined with a newline, which Escapar writes as \n in the JSON.
-                if (sb2.Length > 0) sb2.Append("\n");
-                sb2.Append(ln.Text);
+                if (texto.Length > 0) texto.Append("\n");
+                texto.Append(ln.Text);
             }
             Responder("{\"ok\":true,\"idioma\":\"" + Escapar(ocr.RecognizerLanguage.LanguageTag) +
-                "\",\"linhas\":[" + string.Join(",", linhas) + "],\"texto\":\"" + Escapar(sb2.ToString()) + "\"}");
+                "\",\"linhas\":[" + string.Join(",", linhas) + "],\"texto\":\"" + Escapar(texto.ToString()) + "\"}");
             return 0;
         }
         catch (Exception e) { Erro(e.Message); return 1; }
